@@ -168,7 +168,7 @@ internal class Program
             try
             {
                 NvnTranslate(data, Path.Combine(outDir, h + ".spv"), Path.Combine(outDir, h + ".json"),
-                    constOff, codeOff, cbSlot);
+                    int.Parse(stage), constOff, codeOff);
                 ok++;
             }
             catch (Exception e)

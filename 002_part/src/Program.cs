@@ -5,6 +5,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Ryujinx.Common.Memory;
 using Ryujinx.Graphics.Shader;
 using Ryujinx.Graphics.Shader.CodeGen;
 using Ryujinx.Graphics.Shader.Translation;
@@ -374,6 +375,41 @@ static partial class SwshXlate
             "uint" => AttributeType.Uint,
             _ => AttributeType.Float,
         };
+
+        /// <summary>
+        /// Attribute types come from "attr" (key: location), fragment output types from "fout" (key:
+        /// target), and the depth mode from "depth_minus_w".
+        /// </summary>
+        public GpuGraphicsState QueryGraphicsState()
+        {
+            var attributeTypes = new Array32<AttributeType>();
+            var fragmentOutputTypes = new Array8<AttributeType>();
+            foreach (var (k, v) in _job["attr"] as JsonObject ?? [])
+                attributeTypes[int.Parse(k)] = Attr((string)v!);
+            foreach (var (k, v) in _job["fout"] as JsonObject ?? [])
+                fragmentOutputTypes[int.Parse(k)] = Attr((string)v!);
+            return new GpuGraphicsState(
+                false,
+                InputTopology.Triangles,
+                false,
+                TessPatchType.Triangles,
+                TessSpacing.EqualSpacing,
+                false,
+                false,
+                false,
+                _job["depth_minus_w"] is JsonNode d && (bool)d,
+                false,
+                1.0f,
+                AlphaTestOp.Always,
+                0,
+                ref attributeTypes,
+                true,
+                ref fragmentOutputTypes,
+                false,
+                false,
+                true,
+                false);
+        }
 
         public bool QueryHostSupportsDepthClipControl() => false;
 

@@ -12,6 +12,7 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Ryujinx.Common.Memory;
 using Ryujinx.Graphics.Shader;
 using Ryujinx.Graphics.Shader.CodeGen;
 using Ryujinx.Graphics.Shader.Translation;
@@ -454,6 +455,41 @@ internal static class SwshXlate
         public int QueryComputeLocalSizeZ() => Local(2);
         public int QueryComputeSharedMemorySize() => _job["shared"] is JsonNode n ? (int)n! : 0;
         private static AttributeType Attr(string s) => s switch { "sint" => AttributeType.Sint, "uint" => AttributeType.Uint, _ => AttributeType.Float };
+
+        /// <summary>
+        /// Attribute types come from "attr" (key: location) and fragment output types from "fout"
+        /// (key: target).
+        /// </summary>
+        public GpuGraphicsState QueryGraphicsState()
+        {
+            var attributeTypes = new Array32<AttributeType>();
+            var fragmentOutputTypes = new Array8<AttributeType>();
+            foreach (var (k, v) in _job["attr"] as JsonObject ?? [])
+                attributeTypes[int.Parse(k)] = Attr((string)v!);
+            foreach (var (k, v) in _job["fout"] as JsonObject ?? [])
+                fragmentOutputTypes[int.Parse(k)] = Attr((string)v!);
+            return new GpuGraphicsState(
+                false,
+                InputTopology.Triangles,
+                false,
+                TessPatchType.Triangles,
+                TessSpacing.EqualSpacing,
+                false,
+                false,
+                false,
+                false,
+                false,
+                1.0f,
+                AlphaTestOp.Always,
+                0,
+                ref attributeTypes,
+                true,
+                ref fragmentOutputTypes,
+                false,
+                false,
+                true,
+                false);
+        }
 
         public bool QueryGeometryInputFixed() => _job["geometry_topology"] != null;
         public bool QueryHostSupportsGeometryShaderPassthrough()
