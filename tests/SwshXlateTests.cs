@@ -30,14 +30,16 @@ public class SwshXlateTests
         var ((code, output, err), outDir) = Jobs(
             (new JsonObject { ["key"] = "g", ["stage"] = "gs", ["geometry_topology"] = "triangles" },
                 [.. Header(4, maxOutputVertices: 4), .. Code(Ldc(3, 0x10), Ast(0x70, 4), Ast(0x90), Ast(0xB0), Exit)]),
-            (new JsonObject { ["key"] = "f", ["stage"] = "ps", ["tex"] = new JsonObject { ["1"] = "1d", ["2"] = "buffer" } },
-                Program(5, Texs(0x0A), Texs(0x0C), Exit)),
+            (new JsonObject { ["key"] = "f", ["stage"] = "ps", ["tex"] = new JsonObject { ["1"] = "1d", ["2"] = "buffer" },
+                ["fout"] = new JsonObject { ["0"] = "uint" } }, [.. Header(5, fragmentOutputs: 0xF), .. Code(Texs(0x0A), Texs(0x0C), Exit)]),
+            (new JsonObject { ["key"] = "v", ["stage"] = "vs", ["attr"] = new JsonObject { ["0"] = "sint" } },
+                Program(1, Ald(0x80), Ast(0x70, 4), Exit)),
             (new JsonObject { ["key"] = "m", ["stage"] = "ms", ["mesh"] = new JsonArray(64, 126, 0, 4, 5, 9, -1, 8, -2, 7) }, Code(Exit)),
             (new JsonObject { ["key"] = "n", ["stage"] = "ms", ["mesh"] = new JsonArray(32, 16, 0, 4, 8, -2, 3) }, Code(Exit)),
             (new JsonObject { ["key"] = "bad", ["stage"] = "ms" }, Code(Exit)));
 
         Assert.Equal(1, code);
-        Assert.Equal("translated: 4 ok, 1 failed", output.Trim());
+        Assert.Equal("translated: 5 ok, 1 failed", output.Trim());
         Assert.StartsWith("[RED] bad: NullReferenceException: ", err);
 
         var g = Tool.Json(Path.Combine(outDir, "g.res.json"));
@@ -52,6 +54,8 @@ public class SwshXlateTests
         Assert.Equal("[1]", f["fetch1d"]!.ToJsonString());
         Assert.Null(f["textures"]![0]!["tbx"]);
         Assert.Equal(0, (int)f["textures"]![1]!["tbx"]!);
+        Assert.Contains("uint4 out_color0 [[color(0)]]", Tool.Msl(Path.Combine(outDir, "f.spv")));
+        Assert.Contains("int4 in_attr0 [[attribute(0)]]", Tool.Msl(Path.Combine(outDir, "v.spv")));
 
         Assert.Equal("{\"max_vertices\":64,\"max_primitives\":126,\"vertex_locations\":[0,1,7],\"primitive_locations\":[1]}",
             Tool.Json(Path.Combine(outDir, "m.res.json"))["mesh"]!.ToJsonString());
