@@ -47,9 +47,8 @@ internal sealed class GlslGenerator(TranslatorContext context, IGpuAccessor gpu,
         int clip = 0;
         foreach (var op in ops)
         {
-            bool dynamic = op.Name == InstName.Ldc && op.Ra != InstOp.RZ;
-            if ((op.Name == InstName.Ldc || op.IsCForm) && (op.CBank != 1 || dynamic))
-                banks[op.CBank] = banks.GetValueOrDefault(op.CBank, true) && !dynamic;
+            if ((op.Name == InstName.Ldc || op.IsCForm) && (op.CBank != 1 || op.HasRegisterOffset))
+                banks[op.CBank] = banks.GetValueOrDefault(op.CBank, true) && !op.HasRegisterOffset;
             else if (op.Name == InstName.Tex)
             {
                 asked.TryAdd(op.Handle, SamplerType.Texture2D);
@@ -118,9 +117,10 @@ internal sealed class GlslGenerator(TranslatorContext context, IGpuAccessor gpu,
             Decl($"layout(set = {b.SetIndex}, binding = {b.Binding}, std430) buffer {_p}_s{i}_block {{ uint data[]; }} {_p}_s{i};");
         }
         var textures = new List<TextureDescriptor>();
+        var textureTypes = new Dictionary<int, SamplerType>();
         foreach (var handle in asked.Keys)
         {
-            var type = decided.TryGetValue(handle, out var t) ? t : asked[handle];
+            var type = textureTypes[handle] = decided.TryGetValue(handle, out var t) ? t : asked[handle];
             bool isBuffer = (type & SamplerType.Mask) == SamplerType.TextureBuffer;
             if ((type & SamplerType.Mask) == SamplerType.Texture1D)
                 gpu.RecordTexelFetch1D(handle);
@@ -129,9 +129,10 @@ internal sealed class GlslGenerator(TranslatorContext context, IGpuAccessor gpu,
             Decl($"layout(set = {b.SetIndex}, binding = {b.Binding}) uniform sampler{Dimension(type, true)} {_p}_t_tcb_{handle:X};");
         }
         var imageDescriptors = new List<TextureDescriptor>();
+        var imageFormats = new Dictionary<int, TextureFormat>();
         foreach (var (handle, (type, store)) in images)
         {
-            var format = gpu.QueryTextureFormat(handle, -1);
+            var format = imageFormats[handle] = gpu.QueryTextureFormat(handle, -1);
             var b = gpu.CreateImageBinding(1, (type & SamplerType.Mask) == SamplerType.TextureBuffer);
             imageDescriptors.Add(new(b.SetIndex, b.Binding, type, format, -1, handle, 1, false,
                 store ? TextureUsageFlags.ImageStore : TextureUsageFlags.None, -1));
@@ -163,7 +164,7 @@ internal sealed class GlslGenerator(TranslatorContext context, IGpuAccessor gpu,
             else if (op.Name == InstName.Stg)
                 Line($"{_p}_s{bufferOf[op]}.data[{op.MemOffset / 4}] = floatBitsToUint(acc);");
             else if (op.Name is InstName.Tex or InstName.Texs)
-                value = Sample($"{_p}_t_tcb_{op.Handle:X}", decided.TryGetValue(op.Handle, out var t) ? t : asked[op.Handle]);
+                value = Sample($"{_p}_t_tcb_{op.Handle:X}", textureTypes[op.Handle]);
             else if (op.Name is InstName.Suld or InstName.Sust)
             {
                 var type = images[op.Handle].Type;
@@ -172,7 +173,7 @@ internal sealed class GlslGenerator(TranslatorContext context, IGpuAccessor gpu,
                 if (op.Name == InstName.Suld)
                     value = $"float(imageLoad({name}, {coord}).x)";
                 else
-                    Line($"imageStore({name}, {coord}, {FormatPrefix(imageDescriptors.First(d => d.HandleIndex == op.Handle).Format)}vec4(acc));");
+                    Line($"imageStore({name}, {coord}, {FormatPrefix(imageFormats[op.Handle])}vec4(acc));");
             }
             else if (op.Name is InstName.Ald or InstName.Ipa or InstName.Ast && Graphics)
                 foreach (var (kind, index, component) in op.Attributes.Select(TranslatorContext.Attribute))
@@ -256,11 +257,10 @@ internal sealed class GlslGenerator(TranslatorContext context, IGpuAccessor gpu,
     /// <summary>c[bank][offset]: bank 1 at a literal offset is folded to the value the accessor reads.</summary>
     private string ConstantRead(InstOp op)
     {
-        bool dynamic = op.Name == InstName.Ldc && op.Ra != InstOp.RZ;
-        if (op.CBank == 1 && !dynamic)
+        if (op.CBank == 1 && !op.HasRegisterOffset)
             return $"uintBitsToFloat(0x{gpu.ConstantBuffer1Read(op.COffset):X}u)";
         string block = $"{_p}_c{op.CBank}.data";
-        return dynamic
+        return op.HasRegisterOffset
             ? $"{block}[(int(acc) + {op.COffset}) >> 4][((int(acc) + {op.COffset}) >> 2) & 3]"
             : $"{block}[{op.COffset >> 4}].{"xyzw"[(op.COffset >> 2) & 3]}";
     }

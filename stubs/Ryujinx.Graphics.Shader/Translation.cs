@@ -49,6 +49,7 @@ public sealed class InstOp
     internal int Rd => Field(0, 8);
     internal int Ra => Field(8, 8);
     internal bool IsCForm => Name is InstName.FaddC or InstName.MovC or InstName.DaddC;
+    internal bool HasRegisterOffset => Name == InstName.Ldc && Ra != RZ;
     internal bool IsDadd => Name is InstName.DaddR or InstName.DaddC or InstName.DaddI;
     internal int CBank => Name == InstName.Ldc ? Field(36, 5) : Field(34, 5);
     internal int COffset => Name == InstName.Ldc ? Field(20, 16) : Field(20, 14) * 4;
