@@ -152,21 +152,23 @@ internal class Program
         {
             var line = manifest[idx];
             var f = line.Split('\t');
-            var data = File.ReadAllBytes(Path.Combine(blobDir, f[0] + ".bin"));
-            var constOff = int.Parse(f[1]);
-            var codeOff = int.Parse(f[2]);
-            var cbSlot = int.Parse(f[3]);
-            // Log calls made during this entry's translation are tagged with this name.
-            LogName = f[4];
-            // The stage, constant offset and cb slot are hashed after the blob bytes, so the same
-            // blob used with different parameters gets distinct output names.
-            var key = System.Text.Encoding.ASCII.GetBytes(stage + "|" + constOff + "|" + cbSlot);
-            var sha = System.Security.Cryptography.SHA256.Create();
-            sha.TransformBlock(data, 0, data.Length, null, 0);
-            sha.TransformFinalBlock(key, 0, key.Length);
-            var h = Convert.ToHexString(sha.Hash).ToLowerInvariant();
+            // An entry whose blob or fields cannot be read gets a failure row with no hash.
+            var h = "";
             try
             {
+                var data = File.ReadAllBytes(Path.Combine(blobDir, f[0] + ".bin"));
+                var constOff = int.Parse(f[1]);
+                var codeOff = int.Parse(f[2]);
+                var cbSlot = int.Parse(f[3]);
+                // Log calls made during this entry's translation are tagged with this name.
+                LogName = f[4];
+                // The stage, constant offset and cb slot are hashed after the blob bytes, so the same
+                // blob used with different parameters gets distinct output names.
+                var key = System.Text.Encoding.ASCII.GetBytes(stage + "|" + constOff + "|" + cbSlot);
+                using var sha = System.Security.Cryptography.SHA256.Create();
+                sha.TransformBlock(data, 0, data.Length, null, 0);
+                sha.TransformFinalBlock(key, 0, key.Length);
+                h = Convert.ToHexString(sha.Hash).ToLowerInvariant();
                 NvnTranslate(data, Path.Combine(outDir, h + ".spv"), Path.Combine(outDir, h + ".json"),
                     int.Parse(stage), constOff, codeOff);
                 ok++;
