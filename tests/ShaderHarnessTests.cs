@@ -8,7 +8,7 @@ namespace Tests;
 public class ShaderHarnessTests
 {
     private static (int Code, string Out, string Err) Harness(params string[] args)
-        => Tool.Program("001_ShaderHarness", "ShaderHarness", args);
+        => Tool.Program("ShaderHarness", "ShaderHarness", args);
 
     private static readonly byte[] Vertex = Program(1, Ldc(3, 0x10), Tex(0x5A), Ast(0x80), Ast(0x2C0), Exit);
 
@@ -121,7 +121,7 @@ public class ShaderHarnessTests
             $"good\t{constOff}\t16\t3\tskipped", $"good\t{constOff}\t16\t3\tfirst",
             $"bad\t{constOff}\t16\t3\tsecond", $"bad\t{constOff}\t16\t4\tpast"]);
 
-        var (code, output, _) = Tool.Program("001_ShaderHarness", "ShaderHarness",
+        var (code, output, _) = Tool.Program("ShaderHarness", "ShaderHarness",
             ["--nvn-batch", Path.Combine(dir, "manifest"), blobs, outDir, "2", "1", "2"],
             env: new() { ["SNAP_XLATE_LOG"] = log });
 

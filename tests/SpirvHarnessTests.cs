@@ -54,7 +54,7 @@ public class SpirvHarnessTests
         var dir = Tool.TempDir();
         File.WriteAllLines(Path.Combine(dir, "jobs.tsv"), lines);
         string outDir = Path.Combine(dir, "out");
-        var (code, output, _) = Tool.Program("004_SpirvHarness", "SpirvHarness", [Path.Combine(dir, "jobs.tsv"), outDir], env: env);
+        var (code, output, _) = Tool.Program("SpirvHarness", "SpirvHarness", [Path.Combine(dir, "jobs.tsv"), outDir], env: env);
         var results = File.ReadAllLines(Path.Combine(outDir, "results.jsonl")).Select(l => JsonNode.Parse(l)!.AsObject()).ToArray();
         return (code, output, results, outDir);
     }

@@ -19,7 +19,7 @@ public class SwshXlateTests
         }
         File.WriteAllText(Path.Combine(dir, "jobs.json"), new JsonArray([.. jobs.Select(j => j.Job)]).ToJsonString());
         string outDir = Path.Combine(dir, "out");
-        return (Tool.Program("003_part", "SwshXlate", [Path.Combine(dir, "jobs.json"), outDir]), outDir);
+        return (Tool.Program("SwshXlate", "SwshXlate", [Path.Combine(dir, "jobs.json"), outDir]), outDir);
     }
 
     private static string[] Notes(JsonObject res) => [.. res["notes"]!.AsArray().Select(n => (string)n!)];
@@ -67,11 +67,11 @@ public class SwshXlateTests
     [Fact]
     public void SourceSha_HashesTheEmbeddedSources()
     {
-        var (code, output, _) = Tool.Program("003_part", "SwshXlate", ["--source-sha"]);
+        var (code, output, _) = Tool.Program("SwshXlate", "SwshXlate", ["--source-sha"]);
 
         Assert.Equal(0, code);
         var sources = new[] { "Program.cs", "VertexCounterLowering.cs" }
-            .SelectMany(f => File.ReadAllBytes(Path.Combine(Tool.Root, "003_part", "src", f))).ToArray();
+            .SelectMany(f => File.ReadAllBytes(Path.Combine(Tool.Root, "SwshXlate", f))).ToArray();
         Assert.Equal(Convert.ToHexString(SHA256.HashData(sources))[..16].ToLowerInvariant(), output.Trim());
     }
 

@@ -9,7 +9,7 @@ public class TotkXlateTests
     private const string Key = "00112233445566778899aabbccddeeff00112233445566778899aabbccddeeff";
 
     private static (int Code, string Out, string Err) Xlate(string[] args, string? stdin = null, Dictionary<string, string>? env = null)
-        => Tool.Program("002_part", "totk_xlate", args, stdin, env);
+        => Tool.Program("totk_xlate", "totk_xlate", args, stdin, env);
 
     private static string Write(string dir, string name, byte[] code)
     {
