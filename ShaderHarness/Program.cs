@@ -12,11 +12,11 @@ namespace ShaderHarness;
 
 internal class Program
 {
-    private static StreamWriter LogW;
-    private static string J(string s) { return "\"" + s + "\""; }
+    private static StreamWriter LogWriter;
+    private static string Quote(string s) { return "\"" + s + "\""; }
 
     /// <summary>
-    /// Rewrites the translated SPIR-V so the array at member 3 of the struct carrying the
+    /// Rewrites the translated SPIR-V so the array at member index 2 of the struct carrying the
     /// ClipDistance BuiltIn has length 7. It returns the input unchanged if any lookup below finds
     /// nothing.
     /// </summary>
@@ -33,7 +33,7 @@ internal class Program
         // bound), so instruction scanning starts at word 5.
         var w = new uint[spv.Length / 4];
         Buffer.BlockCopy(spv, 0, w, 0, spv.Length);
-        uint pvVar = 0;
+        uint perVertexStruct = 0;
         for (int i = 5; i < w.Length;)
         {
             // Each instruction's first word holds the opcode in its low 16 bits and the word count
@@ -43,74 +43,74 @@ internal class Program
             // Opcode 72 with decoration 11 (BuiltIn) and value 3 (ClipDistance). Word 1 is the
             // struct type id that carries the member.
             if (op == 72 && w[i + 3] == 11 && w[i + 4] == 3)
-                pvVar = w[i + 1];
+                perVertexStruct = w[i + 1];
             i += (int)n;
         }
-        if (pvVar == 0)
+        if (perVertexStruct == 0)
             return spv;
-        uint pvStructType = 0;
+        uint clipArrayType = 0;
         for (int i = 5; i < w.Length;)
         {
             var op = w[i] & 0xFFFFu;
             var n = w[i] >> 16;
             // Opcode 30 is a struct type whose result id is the decorated struct. Word 4 is the
             // type of its member at index 2.
-            if (op == 30 && w[i + 1] == pvVar)
-                pvStructType = w[i + 4];
+            if (op == 30 && w[i + 1] == perVertexStruct)
+                clipArrayType = w[i + 4];
             i += (int)n;
         }
-        if (pvStructType == 0)
+        if (clipArrayType == 0)
             return spv;
-        int typeDef = -1;
-        uint memberCount = 0;
+        int clipArrayDef = -1;
+        uint lengthId = 0;
         for (int i = 5; i < w.Length;)
         {
             var op = w[i] & 0xFFFFu;
             var n = w[i] >> 16;
             // Opcode 28 is an array type defining that member type. Word 3 is the id holding its
             // length.
-            if (op == 28 && w[i + 1] == pvStructType)
+            if (op == 28 && w[i + 1] == clipArrayType)
             {
-                typeDef = i;
-                memberCount = w[i + 3];
+                clipArrayDef = i;
+                lengthId = w[i + 3];
             }
             i += (int)n;
         }
-        if (typeDef < 0)
+        if (clipArrayDef < 0)
             return spv;
-        int clipMemberDef = -1;
-        uint vec4AryType = 0;
+        int insertAt = -1;
+        uint lengthType = 0;
         for (int i = 5; i < w.Length;)
         {
             var op = w[i] & 0xFFFFu;
             var n = w[i] >> 16;
             // Opcode 43 is a constant whose result id is that length. The new constant goes right
             // after it so it is defined before the array type that uses it.
-            if (op == 43 && w[i + 2] == memberCount)
+            if (op == 43 && w[i + 2] == lengthId)
             {
-                clipMemberDef = i + (int)n;
-                vec4AryType = w[i + 1];
+                insertAt = i + (int)n;
+                lengthType = w[i + 1];
             }
             i += (int)n;
         }
-        if (clipMemberDef < 0)
+        if (insertAt < 0)
             return spv;
         // The unused id at the current bound becomes the new constant's id, so the bound must grow
         // by one. For example, bound 120 gives new id 120 and bound 121.
-        uint newBound = w[3];
-        w[3] = newBound + 1;
+        uint newId = w[3];
+        w[3] = newId + 1;
         // Only this one array type is repointed. Other users of the old length constant keep their
         // value.
-        w[typeDef + 3] = newBound;
+        w[clipArrayDef + 3] = newId;
         var grown = new List<uint>(w.Length + 4);
-        grown.AddRange(w.Take(clipMemberDef));
+        grown.AddRange(w.Take(insertAt));
         // A 4-word constant: header, result type copied from the old constant, new id, and literal
         // 7.
         grown.Add((4u << 16) | 43u);
-        grown.Add(vec4AryType);
-        grown.Add(newBound);
+        grown.Add(lengthType);
+        grown.Add(newId);
         grown.Add(7);
-        grown.AddRange(w.Skip(clipMemberDef));
+        grown.AddRange(w.Skip(insertAt));
         var outWords = grown.ToArray();
         var outBytes = new byte[outWords.Length * 4];
         Buffer.BlockCopy(outWords, 0, outBytes, 0, outBytes.Length);
@@ -147,7 +147,7 @@ internal class Program
         // Translator log lines are appended only when this variable names a file.
         var logPath = Environment.GetEnvironmentVariable("SNAP_XLATE_LOG");
         if (!string.IsNullOrEmpty(logPath))
-            LogW = new StreamWriter(logPath, true);
+            LogWriter = new StreamWriter(logPath, true);
         for (int idx = start; idx < Math.Min(manifest.Length, start + count); idx++)
         {
             var line = manifest[idx];
@@ -181,7 +181,7 @@ internal class Program
                 fail.WriteLine(f[0] + "\t" + h + "\t" + f[4] + "\t" + e.GetType().Name + ": " + e.Message.Replace('\n', ' '));
             }
         }
-        LogW?.Flush();
+        LogWriter?.Flush();
         Console.WriteLine("ok " + ok + " failed " + bad);
         return bad == 0 ? 0 : 1;
     }
@@ -204,13 +204,13 @@ internal class Program
         // numeric.
         j.Append("{\"stage\":"+stage+",\"usesInstanceId\":"+(prog.Info.UsesInstanceId?1:0)+",\"usesFragCoord\":"+(prog.Info.UsesFragCoord?1:0)+",\"clipDistances\":"+prog.Info.ClipDistancesWritten+",\"fragmentOutputMap\":"+prog.Info.FragmentOutputMap);
         j.Append(",\"cbuffers\":[");
-        { bool f=true; foreach (var d in prog.Info.CBuffers) { var c=d; j.Append((f?"":",")+"{\"slot\":"+c.Slot+",\"set\":"+c.Set+",\"binding\":"+c.Binding+"}"); f=false; } }
+        { bool f=true; foreach (var c in prog.Info.CBuffers) { j.Append((f?"":",")+"{\"slot\":"+c.Slot+",\"set\":"+c.Set+",\"binding\":"+c.Binding+"}"); f=false; } }
         j.Append("],\"sbuffers\":[");
-        { bool f=true; foreach (var d in prog.Info.SBuffers) { var c=d; j.Append((f?"":",")+"{\"slot\":"+c.Slot+",\"set\":"+c.Set+",\"binding\":"+c.Binding+",\"sbCbSlot\":"+c.SbCbSlot+",\"sbCbOffset\":"+c.SbCbOffset+",\"write\":"+(( c.Flags&BufferUsageFlags.Write)!=0?1:0)+"}"); f=false; } }
+        { bool f=true; foreach (var c in prog.Info.SBuffers) { j.Append((f?"":",")+"{\"slot\":"+c.Slot+",\"set\":"+c.Set+",\"binding\":"+c.Binding+",\"sbCbSlot\":"+c.SbCbSlot+",\"sbCbOffset\":"+c.SbCbOffset+",\"write\":"+(( c.Flags&BufferUsageFlags.Write)!=0?1:0)+"}"); f=false; } }
         j.Append("],\"textures\":[");
-        { bool f=true; foreach (var d in prog.Info.Textures) { var c=d; j.Append((f?"":",")+"{\"set\":"+c.Set+",\"binding\":"+c.Binding+",\"handleIndex\":"+c.HandleIndex+",\"cbufSlot\":"+c.CbufSlot+",\"type\":"+(int)c.Type+",\"array\":"+c.ArrayLength+",\"separate\":"+(c.Separate?1:0)+"}"); f=false; } }
+        { bool f=true; foreach (var c in prog.Info.Textures) { j.Append((f?"":",")+"{\"set\":"+c.Set+",\"binding\":"+c.Binding+",\"handleIndex\":"+c.HandleIndex+",\"cbufSlot\":"+c.CbufSlot+",\"type\":"+(int)c.Type+",\"array\":"+c.ArrayLength+",\"separate\":"+(c.Separate?1:0)+"}"); f=false; } }
         j.Append("],\"images\":[");
-        { bool f=true; foreach (var d in prog.Info.Images) { var c=d; j.Append((f?"":",")+"{\"set\":"+c.Set+",\"binding\":"+c.Binding+",\"handleIndex\":"+c.HandleIndex+",\"cbufSlot\":"+c.CbufSlot+",\"type\":"+(int)c.Type+",\"array\":"+c.ArrayLength+",\"flags\":"+(int)c.Flags+"}"); f=false; } }
+        { bool f=true; foreach (var c in prog.Info.Images) { j.Append((f?"":",")+"{\"set\":"+c.Set+",\"binding\":"+c.Binding+",\"handleIndex\":"+c.HandleIndex+",\"cbufSlot\":"+c.CbufSlot+",\"type\":"+(int)c.Type+",\"array\":"+c.ArrayLength+",\"flags\":"+(int)c.Flags+"}"); f=false; } }
         j.Append("]}");
         AtomicWrite(outJson, System.Text.Encoding.UTF8.GetBytes(j.ToString()));
         return 0;
@@ -331,8 +331,8 @@ internal class Program
 
         public void Log(string message)
         {
-            if (LogW != null)
-                lock (LogW) LogW.WriteLine(LogName + "\t" + message.Replace('\n', ' '));
+            if (LogWriter != null)
+                lock (LogWriter) LogWriter.WriteLine(LogName + "\t" + message.Replace('\n', ' '));
         }
     }
 
@@ -373,7 +373,7 @@ internal class Program
             {
                 var msg = e.GetType().Name + ": " + e.Message.Replace('\n', ' ');
                 // Only the first stack frame is kept, so each row stays on one line.
-                var at = e.StackTrace == null ? "" : e.StackTrace!.Split('\n')[0].Trim();
+                var at = e.StackTrace == null ? "" : e.StackTrace.Split('\n')[0].Trim();
                 log.WriteLine(name + "\tFAIL\t" + msg + " @ " + at);
             }
             // Flushing after every line keeps rows already written if a later shader crashes the
