@@ -20,7 +20,7 @@ using System.Text.RegularExpressions;
 internal static class ShaderService
 {
     /// <summary>Arguments passed to spirv-cross for every translation.</summary>
-    private static readonly string[] Xc =
+    private static readonly string[] SpirvCrossArgs =
     [
         "--msl", "--msl-version", "20300", "--msl-argument-buffers",
         "--msl-texture-buffer-native", "--msl-pad-fragment-output"
@@ -140,7 +140,7 @@ internal static class ShaderService
     /// Decodes a reflection name back into its handles. Returns the attempted slot per view/sampler
     /// (null when the decoded word is outside that window), matching the Python decoder.
     /// </summary>
-    private static (long? tex, long? samp, long cb)? DecodeTex(string name)
+    private static (long? tex, long? samp, long bank)? DecodeTex(string name)
     {
         var m = Regex.Match(name, @"^[a-z]+_[ti]\w*?_(?:cb(\d+)|tcb)_([0-9A-F]+)");
         if (!m.Success) return null;
@@ -197,7 +197,7 @@ internal static class ShaderService
     /// </summary>
     private static string RewriteDepthTextures(string src, HashSet<long> depthSlots)
     {
-        var ok = new List<(string viewType, string name)>();
+        var depthViews = new List<(string viewType, string name)>();
         foreach (Match m in Regex.Matches(src,
                      @"\b(texture\w+)<float>\s+(\w+)\s*\[\[id\((\d+)\)\]\]"))
         {
@@ -206,9 +206,9 @@ internal static class ShaderService
             if (!depthSlots.Contains(TexSlotOfName(name))) continue;
             if (!DepthTypes.ContainsKey(vtype))
                 throw new RuntimeError($"depth texture {name} declared as {vtype}: no depth equivalent");
-            ok.Add((vtype, name));
+            depthViews.Add((vtype, name));
         }
-        foreach (var (vtype, name) in ok)
+        foreach (var (vtype, name) in depthViews)
         {
             string decl = DepthTypes[vtype] + "<float> " + name;
             // Only the first match is replaced, which is the declaration. Later uses of the name
@@ -260,7 +260,7 @@ internal static class ShaderService
         }
         // The shim is inserted only when at least one view was rewritten and the namespace line
         // exists. Otherwise the wrapped calls reference an undeclared function.
-        if (ok.Count > 0)
+        if (depthViews.Count > 0)
         {
             int usingNs = src.IndexOf("using namespace metal;", StringComparison.Ordinal);
             if (usingNs >= 0)
@@ -318,7 +318,7 @@ internal static class ShaderService
                 var d = DecodeTex(mn[..^"Smplr".Length]) ?? throw new RuntimeError($"sampler {mn}: no texture handle in the name");
                 // A nonzero top field means a separate sampler handle. Otherwise the sampler is
                 // combined with the texture slot.
-                if (d.cb != 0) { b["kind"] = "samp"; b["reg"] = Num(d.samp); }
+                if (d.bank != 0) { b["kind"] = "samp"; b["reg"] = Num(d.samp); }
                 else { b["kind"] = "samp_tex"; b["reg"] = Num(d.tex); }
                 continue;
             }
@@ -416,15 +416,15 @@ internal static class ShaderService
     /// <summary>Runs spirv-cross to turn the SPIR-V at <paramref name="spv"/> into MSL at <paramref name="msl"/>.</summary>
     private static void SpirvCross(string spv, string msl, string what)
     {
-        var spArgs = new ProcessStartInfo(spirvCross!)
+        var startInfo = new ProcessStartInfo(spirvCross!)
         {
             UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
         };
-        foreach (var x in Xc) spArgs.ArgumentList.Add(x);
-        spArgs.ArgumentList.Add(spv);
-        spArgs.ArgumentList.Add("--output");
-        spArgs.ArgumentList.Add(msl);
-        using var p = Process.Start(spArgs) ?? throw new RuntimeError($"{what}could not start {spirvCross}");
+        foreach (var x in SpirvCrossArgs) startInfo.ArgumentList.Add(x);
+        startInfo.ArgumentList.Add(spv);
+        startInfo.ArgumentList.Add("--output");
+        startInfo.ArgumentList.Add(msl);
+        using var p = Process.Start(startInfo) ?? throw new RuntimeError($"{what}could not start {spirvCross}");
         // Both pipes are drained asynchronously before waiting, so a full stderr or stdout pipe
         // cannot stall the child.
         var err = p.StandardError.ReadToEndAsync();
@@ -457,17 +457,17 @@ internal static class ShaderService
         if (stage == "cs" && !Truthy(Get(rq, "local")))
             throw new RuntimeError("compute shader without thread group size");
 
-        var j1 = new JsonObject
+        var job = new JsonObject
         {
             ["key"] = variant, ["stage"] = stage, ["code"] = (string)rq["code"]!,
             ["c1"] = GetStr(rq, "c1", ""), ["debug"] = debugMode != 0, ["reduced"] = true,
             ["tex"] = GetObj(rq, "tex").DeepClone(), ["img"] = GetObj(rq, "img").DeepClone(),
             ["attr"] = GetObj(rq, "attr").DeepClone(), ["fout"] = GetObj(rq, "fout").DeepClone(),
         };
-        if (Truthy(Get(rq, "local"))) j1["local"] = rq["local"]!.DeepClone();
-        j1["depth_minus_w"] = Truthy(Get(rq, "depth_minus_w"));
+        if (Truthy(Get(rq, "local"))) job["local"] = rq["local"]!.DeepClone();
+        job["depth_minus_w"] = Truthy(Get(rq, "depth_minus_w"));
 
-        Translate(j1);
+        Translate(job);
         var res = ReadRes(variant);
 
         string dest = Path.Combine(outDir!, variant + ".spv");
@@ -480,8 +480,8 @@ internal static class ShaderService
         // block sees only the soft-float output.
         if (fp64)
         {
-            j1["softfloat64"] = true;
-            Translate(j1);
+            job["softfloat64"] = true;
+            Translate(job);
             res = ReadRes(variant);
             SpirvCross(dest, msl, "spirv-cross FP64 fallback: ");
             src = File.ReadAllText(msl);
@@ -542,7 +542,7 @@ internal static class ShaderService
                     deps["fout"]![os] = GetOr(fout, os, "float");
                 }
 
-            var j2 = new JsonObject
+            var description = new JsonObject
             {
                 ["key"] = variant + "_b", ["route"] = "B", ["chain"] = chain, ["stage"] = stage,
                 ["entry"] = ep.Success ? ep.Groups[2].Value : "main0",
@@ -558,7 +558,7 @@ internal static class ShaderService
             // The file is written to a temporary path and then moved over the target, so a reader
             // never sees a half-written description.
             string jp = Path.Combine(outDir!, variant + "_b.json.tmp");
-            File.WriteAllText(jp, PyJson(j2, 1));
+            File.WriteAllText(jp, PyJson(description, 1));
             File.Move(jp, Path.Combine(outDir!, variant + "_b.json"), true);
         }
     }

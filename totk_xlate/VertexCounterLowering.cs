@@ -18,7 +18,7 @@ static class VertexCounterLowering
             return spirv;
         var words = new uint[spirv.Length / 4];
         Buffer.BlockCopy(spirv, 0, words, 0, spirv.Length);
-        uint oldPointer = 0, laneArray = 0, mask = 0, trueId = 0;
+        uint lane = 0, uintType = 0, ballotType = 0, trueId = 0;
         int ballots = 0;
         // SPIR-V instructions start after the five-word header; the high 16 bits of each first
         // word give the instruction's word count.
@@ -26,14 +26,14 @@ static class VertexCounterLowering
         {
             uint op = words[n] & 0xffff;
             if (op == 71 && words[n + 2] == 11 && words[n + 3] == 41)
-                oldPointer = words[n + 1];
+                lane = words[n + 1];
             else if (op == 21 && words[n + 2] == 32 && words[n + 3] == 0)
-                laneArray = words[n + 1];
+                uintType = words[n + 1];
             else if (op == 41)
                 trueId = words[n + 2];
             else if (op == 339)
             {
-                mask = words[n + 1];
+                ballotType = words[n + 1];
                 ballots++;
                 // Depends on the op 41 constant appearing before the ballot, so trueId is already
                 // set when this is checked.
@@ -41,11 +41,11 @@ static class VertexCounterLowering
                     throw new InvalidOperationException("counter ballot predicate changed");
             }
         }
-        if (oldPointer == 0 || laneArray == 0 || mask == 0 || ballots != 1)
+        if (lane == 0 || uintType == 0 || ballotType == 0 || ballots != 1)
             throw new InvalidOperationException("analysed vertex counter SPIR-V shape changed");
         // Takes three fresh result ids from the SPIR-V id bound in header word 3, raising the
         // bound by three so the module stays valid.
-        uint zero = words[3]++, one = words[3]++, compareType = words[3]++;
+        uint zero = words[3]++, one = words[3]++, laneMask = words[3]++;
         var output = new List<uint>(words.Length + 16);
         output.AddRange(words.AsSpan(0, 5).ToArray());
         bool inserted = false;
@@ -56,20 +56,20 @@ static class VertexCounterLowering
             if (op == 54 && !inserted)
             {
                 // Inserted once, before the first function (op 54): two constants of type
-                // laneArray with values 0 and 1, plus an op 44 composite of type mask built from
-                // one, zero, zero, zero under id compareType.
-                output.AddRange(new uint[] { 262187, laneArray, zero, 0, 262187, laneArray, one, 1, 458796, mask, compareType, one, zero, zero, zero });
+                // uintType with values 0 and 1, plus an op 44 composite of type ballotType built from
+                // one, zero, zero, zero under id laneMask.
+                output.AddRange(new uint[] { 262187, uintType, zero, 0, 262187, uintType, one, 1, 458796, ballotType, laneMask, one, zero, zero, zero });
                 inserted = true;
             }
             // The single load through the pointer found in the first pass is replaced by an op 83
             // copy of the constant zero; exactly one such load must exist.
-            if (op == 61 && words[n + 3] == oldPointer)
+            if (op == 61 && words[n + 3] == lane)
             {
                 output.AddRange(new uint[] { 262227, words[n + 1], words[n + 2], zero });
                 rewritten++;
             }
             else if (op == 339)
-                output.AddRange(new uint[] { 262227, words[n + 1], words[n + 2], compareType });
+                output.AddRange(new uint[] { 262227, words[n + 1], words[n + 2], laneMask });
             else
                 output.AddRange(words.AsSpan(n, (int)(words[n] >> 16)).ToArray());
         }
