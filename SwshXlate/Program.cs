@@ -243,7 +243,7 @@ internal static class SwshXlate
             var types = new Dictionary<int, SamplerType>();
             foreach (var t in p.Info.Images)
                 if (t.CbufSlot == 2 || t.CbufSlot < 0)
-                    types[t.HandleIndex] = t.Type & (SamplerType)511; // keep the dimension and array bits
+                    types[t.HandleIndex] = t.Type & (SamplerType.Mask | SamplerType.Array);
             return types;
         }
 
@@ -255,8 +255,8 @@ internal static class SwshXlate
             foreach (var t in p.Info.Textures)
                 if (t.ArrayLength == 1)
                 {
-                    // Masks the type with 1023 rather than with the 511 used for images.
-                    var ty = t.Type & (SamplerType)1023;
+                    // Unlike the image types, this keeps the multisample bit.
+                    var ty = t.Type & (SamplerType.Mask | SamplerType.Array | SamplerType.Multisample);
                     int slot = Slot(t.HandleIndex, t.CbufSlot, false);
                     if (slot < 0) continue;
                     if (ty == SamplerType.Texture2D && _guessedHandles.Contains(t.HandleIndex)) continue; // only a query has decided it

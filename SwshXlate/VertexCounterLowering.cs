@@ -23,7 +23,7 @@ static class VertexCounterLowering
 
         var spv = new uint[spirv.Length / 4];
         Buffer.BlockCopy(spirv, 0, spv, 0, spirv.Length);
-        uint lane = 0, uint_ty = 0, ballot = 0, true_id = 0; int ballots = 0, lane_loads = 0;
+        uint lane = 0, uint_ty = 0, ballotType = 0, true_id = 0; int ballots = 0, lane_loads = 0;
         // Word 0 of each instruction holds its word count in the high 16 bits and the opcode in
         // the low 16; the header is five words.
         for (int i = 5; i < spv.Length; i += (int)(spv[i] >> 16))
@@ -37,20 +37,20 @@ static class VertexCounterLowering
                 true_id = spv[i + 2];
             if (op == OpGroupNonUniformBallot)
             {
-                ballot = spv[i + 1]; ballots++;
+                ballotType = spv[i + 1]; ballots++;
                 // Only a ballot of constant true is lowered; a different predicate would make the
                 // fixed mask wrong.
                 if (spv[i + 4] != true_id) throw new InvalidOperationException(
                     "visibility counter: ballot predicate changed");
             }
         }
-        if (lane == 0 || uint_ty == 0 || ballot == 0 || ballots != 1)
+        if (lane == 0 || uint_ty == 0 || ballotType == 0 || ballots != 1)
             throw new InvalidOperationException("visibility counter: SPIR-V shape changed");
 
-        // Bumps the module ID bound (header word 3) once per new result ID, so zero, one and count
+        // Bumps the module ID bound (header word 3) once per new result ID, so zero, one and laneMask
         // never collide with existing IDs; each post-increment returns the old bound as the new
         // ID.
-        uint zero = spv[3]++, one = spv[3]++, count = spv[3]++;
+        uint zero = spv[3]++, one = spv[3]++, laneMask = spv[3]++;
         var ops = new List<uint>(spv.Length + 16);
         ops.AddRange(spv.AsSpan(0, 5).ToArray());
         bool injected = false;
@@ -60,11 +60,11 @@ static class VertexCounterLowering
             if (op == OpFunction && !injected)
             {
                 // Constants must sit before the first OpFunction, since SPIR-V requires global
-                // declarations ahead of function bodies; count is the ballot's vector type filled
-                // with (1,0,0,0).
+                // declarations ahead of function bodies; laneMask is (1,0,0,0) of the ballot's vector
+                // type.
                 ops.AddRange(new uint[] { (4u << 16) | OpConstant, uint_ty, zero, 0,
                     (4u << 16) | OpConstant, uint_ty, one, 1,
-                    (7u << 16) | OpConstantComposite, ballot, count, one, zero, zero, zero });
+                    (7u << 16) | OpConstantComposite, ballotType, laneMask, one, zero, zero, zero });
                 injected = true;
             }
             // Rewriting the lane-ID load to constant zero and the ballot to (1,0,0,0) makes every
@@ -76,7 +76,7 @@ static class VertexCounterLowering
                 lane_loads++;
             }
             else if (op == OpGroupNonUniformBallot)
-                ops.AddRange(new uint[] { (4u << 16) | OpCopyObject, spv[i + 1], spv[i + 2], count });
+                ops.AddRange(new uint[] { (4u << 16) | OpCopyObject, spv[i + 1], spv[i + 2], laneMask });
             else
                 ops.AddRange(spv.AsSpan(i, (int)(spv[i] >> 16)).ToArray());
         }
